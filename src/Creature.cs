@@ -60,14 +60,14 @@ public Creature(Mood mood,Brush floor=null,Brush cap=null,Brush waves=null){
     // The lamp is grey when Lost, otherwise the cap brush or Sun; rays appear only for Ringing.
     Light(body,asleep?GreyGloss:cap??Sun,mood==Mood.Ringing);
     Face(body,mood);
-    if(mood==Mood.Idle)Zed(who);
+    if(mood==Mood.Asleep)Zed(who);
     Child=box;if(!Motion)return;
     // Swings from -3.5 to 3.5 degrees in 130 ms and back, forever.
     if(up)tilt.BeginAnimation(RotateTransform.AngleProperty,new DoubleAnimation(-3.5,3.5,
         TimeSpan.FromMilliseconds(130)){AutoReverse=true,RepeatBehavior=RepeatBehavior.Forever});
     // Width grows 2.5% while height shrinks 2.5% over 1.7 s and back, sharing one ease; Zed starts
     // its second mark 1.7 s after the first.
-    if(mood==Mood.Idle){
+    if(mood==Mood.Asleep){
         var breath=new SineEase{EasingMode=EasingMode.EaseInOut};
         stretch.BeginAnimation(ScaleTransform.ScaleXProperty,new DoubleAnimation(1,1.025,
             TimeSpan.FromMilliseconds(1700)){AutoReverse=true,RepeatBehavior=RepeatBehavior.Forever,EasingFunction=breath});
@@ -195,7 +195,7 @@ static void Eye(Canvas canvas,double x,double y,double radius,double pupil,
 }
 static void Face(Canvas canvas,Mood mood)
 {
-    // Lost, Idle and any other mood fall to the default face: small eyes glancing outward and a
+    // Lost and any other mood fall to the default face: small eyes glancing outward and a
     // flat mouth.
     switch(mood)
     {

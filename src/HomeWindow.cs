@@ -430,9 +430,9 @@ namespace SirenDesktop
 			IReadOnlyList<Alert> active = open();
 			bool reachable = connected();
 			Fetch();
-			// An unreachable hub comes first. Otherwise one ringing alert gives Alert even among
-			// snoozed ones, any other open alert gives Due, and none gives Awake.
-			Mood mood = !reachable ? Mood.Asleep : active.Any(a => a.State == "ringing") ? Mood.Alert : active.Count > 0 ? Mood.Due : Mood.Awake;
+			// An unreachable hub comes first. Otherwise one ringing alert gives Ringing even among
+			// snoozed ones, any other open alert gives Worried, and none gives Awake.
+			Mood mood = !reachable ? Mood.Asleep : active.Any(a => a.State == "ringing") ? Mood.Ringing : active.Count > 0 ? Mood.Worried : Mood.Awake;
 			page.Children.Add(new Creature(mood) { Height = 210, Margin = new Thickness(0, 0, 0, 10) });
 			// With three open alerts the heading is "home_many" filled with 3. The subtitle below
 			// is empty whenever alerts are open, so only the cards speak.
@@ -2144,9 +2144,9 @@ namespace SirenDesktop
 			grid.ColumnDefinitions.Add(new ColumnDefinition());
 			grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-			// The bird's mood doubles as an on/off hint: Due when the widget is on, Awake when it
+			// The bird's mood doubles as an on/off hint: Worried when the widget is on, Awake when it
 			// is off.
-			Creature bird = new Creature(on ? Mood.Due : Mood.Awake, Look.Moss2) { Width = 64, Height = 56, VerticalAlignment = VerticalAlignment.Center };
+			Creature bird = new Creature(on ? Mood.Worried : Mood.Awake, Look.Moss2) { Width = 64, Height = 56, VerticalAlignment = VerticalAlignment.Center };
 			grid.Children.Add(bird);
 
 			StackPanel text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 8, 0) };
@@ -2504,7 +2504,7 @@ namespace SirenDesktop
 		private void LoadAccount()
 		{
 			// Skipped while a request is running or when there is no sign-in to ask with.
-			if (loadingAccount || !config.Ready) return;
+			if (loadingAccount || !this.config.Ready) return;
 			loadingAccount = true;
 			Config config = this.config;
 			new Thread(() =>

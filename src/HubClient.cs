@@ -274,7 +274,7 @@ namespace SirenDesktop
         /// <summary>
         /// POST JSON and read the JSON back.
         /// </summary>
-        static Dictionary<string, object> Post(string url, string path, string token,
+        internal static Dictionary<string, object> Post(string url, string path, string token,
             Dictionary<string, object> body)
         {
             var request = (HttpWebRequest)WebRequest.Create(url.TrimEnd('/') + path);

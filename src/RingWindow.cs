@@ -156,7 +156,7 @@ namespace SirenDesktop
             // An alarm shows the clock as its left figure and stores it in the clock field, which
             // Refresh fills each second. Other styles show a creature instead.
             FrameworkElement who = alarm ? (FrameworkElement)(clock = Look.Label("", 28, Look.Paper, false, true)) :
-                new Creature(notify ? Mood.Ask : Mood.AtEase, Look.Moss2) { Width = 56, Height = 56 };
+                new Creature(notify ? Mood.Worried : Mood.Awake, Look.Moss2) { Width = 56, Height = 56 };
             who.VerticalAlignment = VerticalAlignment.Center;
             who.Margin = new Thickness(0, 0, 14, 0);
             col.Children.Add(who);
@@ -774,7 +774,7 @@ namespace SirenDesktop
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); //buttons
 
             FrameworkElement who = alarm ? (FrameworkElement)(clock = Look.Label("", 24, Look.Paper, false, true)) :
-                new Creature(notify ? Mood.Ask : Mood.AtEase, Look.Moss2) { Width = 52, Height = 52 };
+                new Creature(notify ? Mood.Worried : Mood.Awake, Look.Moss2) { Width = 52, Height = 52 };
             who.VerticalAlignment = VerticalAlignment.Center;
             who.Margin = new Thickness(0, 0, 14, 0);
             row.Children.Add(who);

@@ -532,17 +532,17 @@ namespace SirenDesktop
             var shown = cards.Values.Select(c => c.Alert).Where(a => !a.Silent).ToList();
             if (shown.Count == 0)
             {
-                // With nothing shown, the pulse reflects only the link: Quiet when connected, Down
+                // With nothing shown, the pulse reflects only the link: Asleep when connected, Lost
                 // when not.
-                widget.SetMood(connected ? Mood.Quiet : Mood.Down, null);
+                widget.SetMood(connected ? Mood.Asleep : Mood.Lost, null);
                 return;
             }
             // Rank: a card keyed down scores 3, an alarm 2, a call 1 and anything else 0. A lone
-            // notification therefore gives Unread; any other winner gives Ringing.
+            // notification therefore gives Awake; any other winner gives Ringing.
             var worst = shown.OrderByDescending(a => a.Key == "down" ? 3
                                                    : a.Style == "alarm" ? 2
                                                    : a.Style == "call" ? 1 : 0).First();
-            widget.SetMood(worst.Style == "notify" ? Mood.Unread : Mood.Ringing, RingWindow.Tone(worst));
+            widget.SetMood(worst.Style == "notify" ? Mood.Awake : Mood.Ringing, RingWindow.Tone(worst));
         }
 
         /// <summary>What the pulse holds: one click to the dashboard, not a screen of its own.</summary>
