@@ -166,7 +166,7 @@ namespace SirenDesktop
                 File.AppendAllText(Path.Combine(Home, "siren.log"),
                     String.Format("{0:yyyy-MM-dd HH:mm:ss} {1}\n", DateTime.Now, text));
             }
-            catch (IOException) { }
+            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { }
         }
     }
 }

@@ -2369,12 +2369,12 @@ namespace SirenDesktop
 				{
 					int status = HubClient.Status(e);
 					// A full beta comes first; then 503 means texts are off, 502 means sending
-					// failed, 400 and 429 show the hub's own reason, and anything else reads as
-					// offline.
+					// failed, 400 and 429 show the hub's own reason (or that sending failed), and
+					// anything else reads as offline.
 					error = HubClient.BetaFull(e) ? Say.Text("beta_full")
 						: status == 503 ? Say.Text("sms_off")
 						: status == 502 ? Say.Text("sms_failed")
-						: status == 400 || status == 429 ? HubClient.Reason(e)
+						: status == 400 || status == 429 ? HubClient.Reason(e) ?? Say.Text("sms_failed")
 						: Say.Text("pair_offline");
 				}
 				Dispatcher.Invoke(() =>

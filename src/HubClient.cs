@@ -46,7 +46,8 @@ namespace SirenDesktop
         private HttpWebRequest stream;
         /// <summary>
         /// Set by Reconnect just before it aborts, so Run can tell a requested switch from a
-        /// network failure; Run clears it when it opens a request and again after reading it.
+        /// network failure; Run clears it when it opens a request from the current config and again
+        /// after reading it.
         /// </summary>
         private bool aborted;
 
@@ -110,6 +111,7 @@ namespace SirenDesktop
                 bool closing;
                 try
                 {
+                    var opened = config;
                     var request = Open("/v1/stream", "GET");
                     // Longer than the server's keep-alive, so silence means
                     // the link is gone rather than that nothing has happened.
@@ -121,9 +123,10 @@ namespace SirenDesktop
                     lock (gate)
                     {
                         // Publishing the request under the lock lets Reconnect abort exactly this
-                        // one.
+                        // one; one built from a config that Reconnect has since replaced is
+                        // aborted here, so the loop goes straight round to the new one.
                         stream = request;
-                        aborted = false;
+                        if (config != opened) request.Abort(); else aborted = false;
                     }
 
                     using (var response = request.GetResponse())

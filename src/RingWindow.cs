@@ -60,12 +60,16 @@ namespace SirenDesktop
 
         /// <summary>
         /// The pointer-sized Get/SetWindowLongPtr entry points. Their IntPtr values carry the
-        /// extended style as a long.
+        /// extended style as a long. A 32-bit user32 has only Get/SetWindowLongW.
         /// </summary>
         [DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")]
         private static extern IntPtr SetWindowLong(IntPtr hwnd, int index, IntPtr value);
         [DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")]
         private static extern IntPtr GetWindowLong(IntPtr hwnd, int index);
+        [DllImport("user32.dll", EntryPoint = "SetWindowLongW")]
+        private static extern int SetWindowLong32(IntPtr hwnd, int index, int value);
+        [DllImport("user32.dll", EntryPoint = "GetWindowLongW")]
+        private static extern int GetWindowLong32(IntPtr hwnd, int index);
 
         /// <summary>
         /// Island stages in order of appearance: Hidden until Loaded, then Pill, then Open, and
@@ -630,8 +634,9 @@ namespace SirenDesktop
                 // The handle exists only from SourceInitialized on. OR-ing into the current style
                 // keeps the bits WPF has already set.
                 var handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-                SetWindowLong(handle, GWL_EXSTYLE,
+                if (IntPtr.Size == 8) SetWindowLong(handle, GWL_EXSTYLE,
                     (IntPtr)((GetWindowLong(handle, GWL_EXSTYLE).ToInt64() | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW)));
+                else SetWindowLong32(handle, GWL_EXSTYLE, (int)(GetWindowLong32(handle, GWL_EXSTYLE) | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW));
             };
 
             // Built before the first Refresh below, which needs the clock, countdown and note
@@ -746,7 +751,7 @@ namespace SirenDesktop
             if (site != null)
             {
                 var open = Look.Pill(alert.Opens, Brushes.Transparent, Look.Amber,
-                    () => { OpenSite(site); answer(Alert, "done", null); }, 36);
+                    () => Open(alert, answer), 36);
                 open.Margin = new Thickness(0, 4, 0, 0);
                 body.Children.Add(open);
             }

@@ -218,7 +218,7 @@ namespace SirenDesktop
                 Key = Text(raw, "key"), About = Text(rules, "about"), Link = Text(rules, "link"),
                 DoneLabel = Text(rules, "done_label"), SnoozeLabel = Text(rules, "snooze_label"),
                 Sound = Text(rules, "sound") ?? "",
-                SnoozeMinutes = rules != null && rules.TryGetValue("snooze_minutes", out var ms) ? Convert.ToInt32(ms, System.Globalization.CultureInfo.InvariantCulture) : 5,
+                SnoozeMinutes = rules != null && rules.TryGetValue("snooze_minutes", out var ms) && ms != null ? Convert.ToInt32(ms, System.Globalization.CultureInfo.InvariantCulture) : 5,
                 Url = Text(target, "url"), Host = Text(target, "host"),
                 Port = target != null && target.TryGetValue("port", out var portVal) && portVal != null ? Convert.ToInt32(portVal, System.Globalization.CultureInfo.InvariantCulture) : 0,
                 Name = raw["name"] as string ?? "",

@@ -5,7 +5,7 @@
  * File extracts from the assembly resources when it is needed. Playback goes through MediaPlayer
  * instances kept in one shared list, all at one shared volume. When a MediaPlayer fails, a single
  * SoundPlayer plays the same file with its samples scaled to that volume. Once keeps at most one
- * preview, and stopping the last listed player also stops the SoundPlayer.
+ * preview, and stopping the player a SoundPlayer stands in for also stops it.
  */
 using System;
 using System.Collections.Generic;
@@ -196,6 +196,7 @@ namespace SirenDesktop
 		// MediaPlayer is what plays; SoundPlayer takes over when it cannot.
 		static MediaPlayer once;
 		static SoundPlayer fallback;
+		static MediaPlayer fallbackFor;
 		/// <summary>
 		/// The fallback's file and whether it loops are kept so that a volume change can rebuild
 		/// it.
@@ -218,10 +219,10 @@ namespace SirenDesktop
 			{
 				// Say what failed, then play the same file the other way.
 				Config.Log("sound failed, using SoundPlayer: " + failure.ErrorException?.GetType().Name);
-				// Stopping removes the failed player from the list before StartFallback replaces
-				// whatever fallback was already playing.
-				Stop(player);
+				// The failed player stays listed until it is stopped, and the fallback that
+				// replaces whatever fallback was already playing stops with it.
 				StartFallback(path, loop);
+				fallbackFor = player;
 			};
 			// MediaPlayer opens media asynchronously, so a failure arrives later through
 			// MediaFailed, after the player is already in the list.
@@ -258,9 +259,8 @@ namespace SirenDesktop
 			// Clearing once means a later Once or StopPreview does not stop a player that has
 			// already ended.
 			if (ReferenceEquals(once, player)) once = null;
-			// The fallback lives only while some MediaPlayer is listed, so stopping the last one
-			// also silences it.
-			if (playing.Count == 0) StopFallback();
+			// The fallback stands in for one failed player, so stopping that one silences it.
+			if (ReferenceEquals(fallbackFor, player)) { fallbackFor = null; StopFallback(); }
 		}
 
 		// SoundPlayer has no volume of its own, so a WAV has its PCM samples scaled
@@ -315,7 +315,7 @@ namespace SirenDesktop
 			while (offset + 8 <= wave.Length)
 			{
 				string id = Encoding.ASCII.GetString(wave, offset, 4);
-				int size = BitConverter.ToInt32(wave, offset + 4);
+				long size = BitConverter.ToUInt32(wave, offset + 4);
 				// In the fmt chunk, the two bytes after the header are the format tag (1 for PCM),
 				// and bytes 22–23 are the bits per sample, so pcm16 needs both conditions.
 				if (id == "fmt " && offset + 8 + 16 <= wave.Length)
@@ -326,7 +326,7 @@ namespace SirenDesktop
 					// The end is kept inside the array, so a size larger than the file cannot read
 					// past it; a data chunk met before fmt, or in another format, is skipped
 					// because pcm16 is still false.
-					int end = Math.Min(start + size, wave.Length - 1);
+					int end = (int)Math.Min(start + size, wave.Length - 1);
 					for (int i = start; i + 1 <= end; i += 2)
 					{
 						// A gain of at most 1 keeps the product within a short: at 0.40, a sample
@@ -340,8 +340,9 @@ namespace SirenDesktop
 					return;
 				}
 				// A chunk of odd size is followed by one pad byte, so a size of 7 advances 8 + 7 +
-				// 1 = 16 bytes to the next chunk.
-				offset += 8 + size + (size & 1);
+				// 1 = 16 bytes to the next chunk; a size reaching past the file ends the walk.
+				if (offset + 8 + size + (size & 1) > wave.Length) return;
+				offset += 8 + (int)size + (int)(size & 1);
 			}
 		}
 	}

@@ -45,6 +45,9 @@ namespace SirenDesktop
 
 		[DllImport("user32.dll", EntryPoint = "SetWindowLongPtrW")] static extern IntPtr SetWindowLong(IntPtr hwnd, int index, IntPtr value);
 		[DllImport("user32.dll", EntryPoint = "GetWindowLongPtrW")] static extern IntPtr GetWindowLong(IntPtr hwnd, int index);
+		// A 32-bit user32 has no ...Ptr entry points, only these.
+		[DllImport("user32.dll", EntryPoint = "SetWindowLongW")] static extern int SetWindowLong32(IntPtr hwnd, int index, int value);
+		[DllImport("user32.dll", EntryPoint = "GetWindowLongW")] static extern int GetWindowLong32(IntPtr hwnd, int index);
 		/// <summary>
 		/// Returns an HRESULT, zero on success.
 		/// </summary>
@@ -79,7 +82,8 @@ namespace SirenDesktop
 			SourceInitialized += (_, __) =>
 			{
 				IntPtr handle = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-				SetWindowLong(handle, GWL_EXSTYLE, new IntPtr(GetWindowLong(handle, GWL_EXSTYLE).ToInt64() | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW));
+				if (IntPtr.Size == 8) SetWindowLong(handle, GWL_EXSTYLE, new IntPtr(GetWindowLong(handle, GWL_EXSTYLE).ToInt64() | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW));
+				else SetWindowLong32(handle, GWL_EXSTYLE, (int)(GetWindowLong32(handle, GWL_EXSTYLE) | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW));
 			};
 			// Two layers: the blurred halo underneath, and the figure drawn over it.
 			halo = new Ellipse { Width = 83.2, Height = 64.48, Opacity = 0, IsHitTestVisible = false,
