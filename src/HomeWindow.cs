@@ -31,7 +31,7 @@ using Path = System.Windows.Shapes.Path;
 
 namespace SirenDesktop
 {
-	/// The one screen (UI.md §1): the alerts in front of you and your services.
+	/// The one screen: the alerts in front of you and your services.
 	public sealed class HomeWindow : Window
 	{
 		/// <summary>
@@ -781,7 +781,7 @@ namespace SirenDesktop
 			scroller.ScrollToTop();
 		}
 
-		// The picker asks for the templates only now, when its page is opened (UI.md §4.6).
+		// The picker asks for the templates only now, when its page is opened.
 
 		private void StartPicking()
 		{
@@ -865,7 +865,7 @@ namespace SirenDesktop
 			scroller.ScrollToTop();
 		}
 
-		// The shop's own consent, shown once, before any of its keys ride a push (UI.md §4.6).
+		// The shop's own consent, shown once, before any of its keys ride a push.
 		private void ConsentPage(Service service)
 		{
 			Grid back = new Grid { Margin = new Thickness(0, 0, 0, 14) };
@@ -1096,14 +1096,14 @@ namespace SirenDesktop
 			List<FormField> form = template?.Fields ?? new List<FormField>();
 			// Every editor says first whether the service is on at all.
 			page.Children.Add(ServiceSwitch(service));
-			// Three short pages (UI.md §4.6): how to connect, how to be reached, the rest.
+			// Three short pages: how to connect, how to be reached, the rest.
 			page.Children.Add(EditorTabs());
 			if (editorTab == 0) ConnectionTab(page, service, template, form);
 			else if (editorTab == 1) RingTab(page, service, template, form);
 			else MoreTab(page, service, template, form);
 		}
 
-		/// Connection, Ring, More (UI.md §4.6).
+		/// Connection, Ring, More.
 		private UIElement EditorTabs()
 		{
 			// Three equal columns with an 8-unit gap between pills; switching pages scrolls to the
@@ -1131,7 +1131,7 @@ namespace SirenDesktop
 			// hidden unless manual keys are unfolded.
 			bool selfConnect = template?.Connect != null;
 			// Shops that connect themselves lead with one sentence about connecting
-			// (UI.md §4.6) until their keys have arrived.
+			// until their keys have arrived.
 			if (template != null && selfConnect && (service.Id == 0 || service.Secrets.Count <= 0))
 			{
 				TextBlock intro = Start(Say.Format("connect_intro", Say.Pick(template.Connect)), 13, Look.Paper);
@@ -1304,7 +1304,7 @@ namespace SirenDesktop
 			if (service.Id != 0) TestRingButton(page, service);
 			page.Children.Add(Heading(Say.Text("second_action")));
 			StackPanel rows = new StackPanel();
-			// A template that fills in its own link says so (UI.md §4.6); otherwise the link
+			// A template that fills in its own link says so; otherwise the link
 			// field is shown unless the template's form already has one.
 			if (template != null && template.AutoLink)
 			{
@@ -1392,7 +1392,7 @@ namespace SirenDesktop
 		}
 
 		/// Loads the templates in the background when the editor needs them and the picker
-		/// has not loaded them yet (UI.md §4.6).
+		/// has not loaded them yet.
 		private void StartTemplatesQuietly()
 		{
 			// Set before the request, so redraws while it runs, and after it fails, do not start
@@ -1414,7 +1414,7 @@ namespace SirenDesktop
 			}) { IsBackground = true }.Start();
 		}
 
-		/// Connecting a service that cannot end an alert itself (UI.md §4.6): the steps in
+		/// Connecting a service that cannot end an alert itself: the steps in
 		/// order, each with its own sentence and the address worth keeping apart from them.
 		private UIElement ConnectSteps(List<(IDictionary<string, object> Words, string Address)> steps)
 		{
@@ -1457,7 +1457,7 @@ namespace SirenDesktop
 			return box;
 		}
 
-		/// The sounds a service can ring with, laid out like the phone's list (UI.md §6):
+		/// The sounds a service can ring with, laid out like the phone's list:
 		/// one for each family, a few wild ones behind a single "more", the person's
 		/// own sounds in their own group below.
 		private UIElement SoundList(Service service)
@@ -1841,7 +1841,7 @@ namespace SirenDesktop
 			Brush brush = style == "call" ? Look.Leaf : style == "alarm" ? Look.Amber : Look.Mist;
 			Color c = ((SolidColorBrush)brush).Color;
 			Grid mark = new Grid { VerticalAlignment = VerticalAlignment.Center, Height = 24 };
-			// A shallow tag shape to sit behind it (UI.md §4.2).
+			// A shallow tag shape to sit behind it.
 			mark.Children.Add(new Path
 			{
 				Data = Geometry.Parse("M5,0.5 L80,0.5 L91,13 L80,25.5 L5,25.5 Q0.5,25.5 0.5,21 L0.5,5 Q0.5,0.5 5,0.5 Z"),
@@ -1849,7 +1849,7 @@ namespace SirenDesktop
 				Fill = new SolidColorBrush(Color.FromArgb(36, c.R, c.G, c.B)),
 				Stroke = new SolidColorBrush(Color.FromArgb(140, c.R, c.G, c.B)), StrokeThickness = 1
 			});
-			// The corner glyphs (UI.md §4.2), left to right: a handset for a call, the alarm
+			// The corner glyphs, left to right: a handset for a call, the alarm
 			// for an alarm, the message square for a notification, then the style's name.
 			StackPanel stack = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(9, 0, 22, 0), VerticalAlignment = VerticalAlignment.Center };
 			string glyph = style == "call"
@@ -1877,7 +1877,7 @@ namespace SirenDesktop
 		}
 
 		/// The alerts already answered - kept on the hub, so they are still here after
-		/// a restart. One that can still be delivered offers that from here (UI.md §4.1).
+		/// a restart. One that can still be delivered offers that from here.
 		private UIElement History()
 		{
 			StackPanel rows = new StackPanel();
@@ -2135,7 +2135,7 @@ namespace SirenDesktop
 			return lang;
 		}
 
-		/// The widget option (UI.md §1.2): a small bird on a perch, the name and note, and a switch.
+		/// The widget option: a small bird on a perch, the name and note, and a switch.
 		private UIElement WidgetOption()
 		{
 			bool on = config.Widget;
@@ -2182,7 +2182,7 @@ namespace SirenDesktop
 			};
 		}
 
-		/// The alert look (UI.md §2): each drawn as a small screen with the alert's place
+		/// The alert look: each drawn as a small screen with the alert's place
 		/// marked on it, its name and note, and a button that shows it.
 		private UIElement LookOption(string shape)
 		{
@@ -2290,7 +2290,7 @@ namespace SirenDesktop
 		}
 
 		/// Signing in with a phone number and the code sent to it by text, or with a
-		/// pairing code instead (UI.md §1).
+		/// pairing code instead.
 		private void SignIn(StackPanel stack)
 		{
 			// Without a number there is a phone field; with one, there is the code form with
@@ -2422,7 +2422,7 @@ namespace SirenDesktop
 			}) { IsBackground = true }.Start();
 		}
 
-		/// Who is signed in and which plan they are on (UI.md §1.1, §4.5).
+		/// Who is signed in and which plan they are on.
 		private UIElement AccountCard()
 		{
 			StackPanel card = new StackPanel();
@@ -2489,7 +2489,7 @@ namespace SirenDesktop
 			return new Border { Background = Look.Moss, CornerRadius = new CornerRadius(18), Padding = new Thickness(16), Margin = new Thickness(0, 0, 0, 12), Child = card };
 		}
 
-		/// Grouped the way the interface writes the price everywhere (UI.md §7),
+		/// Grouped the way the interface writes the price everywhere,
 		/// in the script the family reads.
 		private static string PriceText(int tomans)
 		{
@@ -2523,7 +2523,7 @@ namespace SirenDesktop
 			}) { IsBackground = true }.Start();
 		}
 
-		/// Opens the bank's own page for this purchase (UI.md §4.4); the account only
+		/// Opens the bank's own page for this purchase; the account only
 		/// changes when the bank's word has come home.
 		private void Pay()
 		{
