@@ -47,20 +47,20 @@ namespace SirenDesktop
 
             // One scratch variable serves every TryGetValue below; each flag is true only when its
             // key holds a real bool true, so a string "true" still gives false.
-            object phone;
+            object field;
             return new Account
             {
-                Phone = raw.TryGetValue("phone", out phone) ? phone as string : null,
-                Owner = raw.TryGetValue("owner", out phone) && phone is bool && (bool)phone,
-                Premium = raw.TryGetValue("premium", out phone) && phone is bool && (bool)phone,
-                CanPay = raw.TryGetValue("can_pay", out phone) && phone is bool && (bool)phone,
-                Beta = raw.TryGetValue("beta", out phone) && phone is bool && (bool)phone,
+                Phone = raw.TryGetValue("phone", out field) ? field as string : null,
+                Owner = raw.TryGetValue("owner", out field) && field is bool && (bool)field,
+                Premium = raw.TryGetValue("premium", out field) && field is bool && (bool)field,
+                CanPay = raw.TryGetValue("can_pay", out field) && field is bool && (bool)field,
+                Beta = raw.TryGetValue("beta", out field) && field is bool && (bool)field,
 
-                PlanUntil = raw.TryGetValue("plan_until", out phone) && phone != null
-                    ? (double?)Convert.ToDouble(phone, CultureInfo.InvariantCulture)
+                PlanUntil = raw.TryGetValue("plan_until", out field) && field != null
+                    ? (double?)Convert.ToDouble(field, CultureInfo.InvariantCulture)
                     : null,
-                Limit = raw.TryGetValue("limit", out phone) && phone != null
-                    ? (int?)Convert.ToInt32(phone, CultureInfo.InvariantCulture)
+                Limit = raw.TryGetValue("limit", out field) && field != null
+                    ? (int?)Convert.ToInt32(field, CultureInfo.InvariantCulture)
                     : null,
 
                 Used = number("used"),

@@ -31,14 +31,14 @@ public Creature(Mood mood,Brush floor=null,Brush cap=null,Brush waves=null){
     FlowDirection=FlowDirection.LeftToRight;
     // Mood.Lost turns the feet, arms, body and lamp grey; Ringing and Worried both get the shaking
     // tilt and, unless a waves brush is passed, Paper-coloured waves.
-    var asleep=mood==Mood.Lost;
-    var up=mood==Mood.Ringing||mood==Mood.Worried;
+    var lost=mood==Mood.Lost;
+    var shaking=mood==Mood.Ringing||mood==Mood.Worried;
     // The outer canvas fixes the frame that the Viewbox scales; every part sits on the inner
     // canvas, shifted 30 right and 16 down.
     var box=new Canvas{Width=300,Height=256};var who=new Canvas
     {RenderTransform=new TranslateTransform(30,16)};box.Children.Add(who);
     Add(who,new Ellipse{Width=180,Height=18,Fill=floor??Look.Moss},30,214);
-    var sea=waves??(up?Look.Paper:null);if(sea!=null)Waves(who,sea);
+    var sea=waves??(shaking?Look.Paper:null);if(sea!=null)Waves(who,sea);
     // Both pivots sit at x 120 near the base of the body, so the tilt rocks about the feet and the
     // stretch keeps the bottom edge at y 222 still.
     var tilt=new RotateTransform(0,120,210);
@@ -46,24 +46,24 @@ public Creature(Mood mood,Brush floor=null,Brush cap=null,Brush waves=null){
     var body=new Canvas
     {RenderTransform=new TransformGroup{Children={stretch,tilt}}};
     who.Children.Add(body);
-    Add(body,new Ellipse{Width=42,Height=16,Fill=asleep?Grey:Feet},59,216);
-    Add(body,new Ellipse{Width=42,Height=16,Fill=asleep?Grey:Feet},139,216);
+    Add(body,new Ellipse{Width=42,Height=16,Fill=lost?Grey:Feet},59,216);
+    Add(body,new Ellipse{Width=42,Height=16,Fill=lost?Grey:Feet},139,216);
     // Each arm is centred on x 27 or x 213 (hence x-12 for a 24-wide ellipse) and leans outward by
     // 18 degrees about its own centre.
     foreach(var(x,a)in new[] { (27.0,18.0),(213.0,-18.0) })Add(body,new Ellipse
-        {Width=24,Height=38,Fill=asleep?GreyGloss:Arm,
+        {Width=24,Height=38,Fill=lost?GreyGloss:Arm,
          RenderTransform=new RotateTransform(a,12,19)},x-12,157);
     Add(body,Shape("M28,196 C28,120 66,92 120,92 C174,92 212,120 212,196 Q212,222 186,222 L54,222 Q28,222 28,196 Z",
-        asleep?Grey:Body),0,0);
+        lost?Grey:Body),0,0);
     Add(body,new Ellipse{Width=22,Height=14,Fill=Shine,Opacity=0.35,
         RenderTransform=new RotateTransform(-32,11,7)},53,125);
     // The lamp is grey when Lost, otherwise the cap brush or Sun; rays appear only for Ringing.
-    Light(body,asleep?GreyGloss:cap??Sun,mood==Mood.Ringing);
+    Light(body,lost?GreyGloss:cap??Sun,mood==Mood.Ringing);
     Face(body,mood);
     if(mood==Mood.Asleep)Zed(who);
     Child=box;if(!Motion)return;
     // Swings from -3.5 to 3.5 degrees in 130 ms and back, forever.
-    if(up)tilt.BeginAnimation(RotateTransform.AngleProperty,new DoubleAnimation(-3.5,3.5,
+    if(shaking)tilt.BeginAnimation(RotateTransform.AngleProperty,new DoubleAnimation(-3.5,3.5,
         TimeSpan.FromMilliseconds(130)){AutoReverse=true,RepeatBehavior=RepeatBehavior.Forever});
     // Width grows 2.5% while height shrinks 2.5% over 1.7 s and back, sharing one ease; Zed starts
     // its second mark 1.7 s after the first.
@@ -96,13 +96,13 @@ static Path Line(string data,double width,Brush color=null)=>new()
 static void Light(Canvas canvas,Brush color,bool ringing)
 {
     Add(canvas,new Rectangle
-        {Width=76,Height=15,RadiusX=5,RadiusY=5,Fill=Look.Moss2},82,84);
+        {Width=76,Height=15,RadiusX=5,RadiusY=5,Fill=Look.MossLight},82,84);
     // Brushes are compared by reference: only the shared Sun brush brightens to Lit while ringing,
     // and a cap brush passed in is drawn as given.
     Add(canvas,Shape("M90,86 C90,60 102,48 120,48 C138,48 150,60 150,86 Z",
         ringing&&color==Sun?Lit:color),0,0);
     Add(canvas,Line("M92,76 L148,76 M95,64 L145,64",4,
-        color==Sun?Look.Amber:Look.Moss2),0,0);
+        color==Sun?Look.Amber:Look.MossLight),0,0);
     Add(canvas,new Rectangle{Width=8,Height=28,RadiusX=4,RadiusY=4,Fill=Shine,
         Opacity=.6},104,54);
     if(!ringing)return;

@@ -139,10 +139,10 @@ namespace SirenDesktop
                     page.Children.Add(Spaced(EmbarkRow(embark), 10));
                 else
                     page.Children.Add(Spaced(Look.Label(Say.Text("deliver_no_id"), 13, Look.Mist), 10));
-                object raw2;
+                object listed;
                 // Entries that are not strings are shown as empty bubbles instead of being
                 // dropped.
-                IEnumerable messages = plan.TryGetValue("messages", out raw2) ? raw2 as IEnumerable : null;
+                IEnumerable messages = plan.TryGetValue("messages", out listed) ? listed as IEnumerable : null;
                 IEnumerable<string> lines = messages == null
                     ? Enumerable.Empty<string>()
                     : messages.Cast<object>().Select(delegate(object m) { return m as string ?? ""; });
@@ -181,7 +181,7 @@ namespace SirenDesktop
                           delegate(Dictionary<string, object> reply) { plan = reply; });
                   }, 44)
                 : Look.Pill(Say.Text(sending ? "deliver_sending" : "deliver_go"),
-                            ok && !sending ? Look.Leaf : Look.Moss2,
+                            ok && !sending ? Look.Leaf : Look.MossLight,
                             ok && !sending ? Look.Ink : Look.Mist,
                             delegate
                             {
@@ -215,7 +215,7 @@ namespace SirenDesktop
             g.Children.Add(heading);
             // Declared before assignment so the click handler can reach the button it belongs to.
             Button copy = null;
-            copy = Look.Pill(Say.Text("copy"), Look.Moss2, Look.Paper, delegate
+            copy = Look.Pill(Say.Text("copy"), Look.MossLight, Look.Paper, delegate
             {
                 // Clipboard.SetText can throw ExternalException when the clipboard cannot be
                 // opened; the label then stays unchanged.

@@ -206,8 +206,8 @@ namespace SirenDesktop
 			{
 				// A native handle exists only from SourceInitialized on, so the attribute is set
 				// here, with the value 1 passed as a 4-byte int.
-				int noFrame = 1;
-				DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, 20, ref noFrame, 4);
+				int dark = 1;
+				DwmSetWindowAttribute(new WindowInteropHelper(this).Handle, 20, ref dark, 4);
 			};
 			clock.Tick += (_, __) => Tick();
 			// When the window is activated on the settings tab outside the editor, the cached
@@ -631,9 +631,9 @@ namespace SirenDesktop
 			ends.Children.Add(Tag(service.Style));
 			// This switch flips the list's own object through Flip, not an editor copy, and saves
 			// at once.
-			Button switsch = OnOff(!service.Stopped, () => Flip(service));
-			switsch.Margin = new Thickness(8, 0, 0, 0);
-			ends.Children.Add(switsch);
+			Button toggle = OnOff(!service.Stopped, () => Flip(service));
+			toggle.Margin = new Thickness(8, 0, 0, 0);
+			ends.Children.Add(toggle);
 			// The line shows the paused text first, then the off text, then Watching. Tapping the
 			// row opens a copy of the service in the editor.
 			return Look.Tile(Row(face, service.Name, service.Paused ? Say.Text("paused_line") : service.Stopped ? Say.Text("service_off_line") : Watching(service),
@@ -646,12 +646,12 @@ namespace SirenDesktop
 		{
 			// MinWidth keeps both wordings the same width, so the row does not shift when the
 			// switch is flipped.
-			Button through = Look.Pill(Say.Text(on ? "switch_on" : "switch_off"), on ? Look.Amber : Look.Moss2, on ? Look.Ink : Look.Mist, flip, 30);
-			through.MinWidth = 62;
-			through.VerticalAlignment = VerticalAlignment.Center;
+			Button toggle = Look.Pill(Say.Text(on ? "switch_on" : "switch_off"), on ? Look.Amber : Look.MossLight, on ? Look.Ink : Look.Mist, flip, 30);
+			toggle.MinWidth = 62;
+			toggle.VerticalAlignment = VerticalAlignment.Center;
 			// The switch lives inside a row that can be opened: it must not open it too.
-			through.Click += (_, e) => e.Handled = true;
-			return through;
+			toggle.Click += (_, e) => e.Handled = true;
+			return toggle;
 		}
 
 		/// Flips a service at once on screen, then saves it to the hub and flips it back
@@ -693,9 +693,9 @@ namespace SirenDesktop
 			row.Children.Add(text);
 			// Unlike the list switch, this changes only the editor copy; the hub learns of it with
 			// Save.
-			Button through = OnOff(!service.Stopped, () => { service.Stopped = !service.Stopped; Refresh(); });
-			Grid.SetColumn(through, 1);
-			row.Children.Add(through);
+			Button toggle = OnOff(!service.Stopped, () => { service.Stopped = !service.Stopped; Refresh(); });
+			Grid.SetColumn(toggle, 1);
+			row.Children.Add(toggle);
 			return new Border { Child = row, Padding = new Thickness(12, 10, 12, 10), Margin = new Thickness(0, 0, 0, 10), CornerRadius = new CornerRadius(14), Background = Look.Moss };
 		}
 
@@ -717,7 +717,7 @@ namespace SirenDesktop
 			{
 				string name = id;
 				bool on = !off.Contains(id);
-				Button through = OnOff(on, () =>
+				Button toggle = OnOff(on, () =>
 				{
 					if (on) off.Add(name); else off.Remove(name);
 					service.Off = off.OrderBy(x => x, StringComparer.Ordinal).ToList();
@@ -736,8 +736,8 @@ namespace SirenDesktop
 				row.ColumnDefinitions.Add(new ColumnDefinition());
 				row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 				row.Children.Add(text);
-				Grid.SetColumn(through, 1);
-				row.Children.Add(through);
+				Grid.SetColumn(toggle, 1);
+				row.Children.Add(toggle);
 				rows.Children.Add(row);
 			}
 			page.Children.Add(Group(rows));
@@ -826,17 +826,17 @@ namespace SirenDesktop
 			}
 			// Only the "news" and "watch" groups appear, in that order. Templates of any other
 			// group are not listed, and an empty group gets no heading.
-			foreach ((string group, string heading2, Brush color) in new[]
+			foreach ((string group, string title, Brush color) in new[]
 			{
 				("news", "group_news", Look.Amber), ("watch", "group_watch", Look.Leaf)
 			})
 			{
 				List<Template> shown = templates.Where(t => t.Group == group).ToList();
 				if (shown.Count == 0) continue;
-				page.Children.Add(Heading(Say.Text(heading2)));
+				page.Children.Add(Heading(Say.Text(title)));
 				foreach (Template entry in shown)
 				{
-					Grid group2 = Row(new Border
+					Grid content = Row(new Border
 						{
 							Width = 44, Height = 44, CornerRadius = new CornerRadius(12),
 							Background = new SolidColorBrush(Color.FromArgb(41, ((SolidColorBrush)color).Color.R, ((SolidColorBrush)color).Color.G, ((SolidColorBrush)color).Color.B)),
@@ -848,7 +848,7 @@ namespace SirenDesktop
 						}, Say.Pick(entry.Name), Say.Pick(entry.Note), Look.Mist, null, 44);
 					Template chosen = entry;
 					// Choosing a template opens the editor on a new, unsaved service made from it.
-					Button row = Look.Tile(group2, () => Open(chosen.Start()), Say.Pick(entry.Name));
+					Button row = Look.Tile(content, () => Open(chosen.Start()), Say.Pick(entry.Name));
 					page.Children.Add(row);
 				}
 			}
@@ -910,7 +910,7 @@ namespace SirenDesktop
 			}
 
 			Button agree = Look.Pill((ticked ? "✓  " : "○  ") + Say.Text("consent_accept"),
-				ticked ? Look.Moss2 : Look.Moss, Look.Paper, () => { ticked = !ticked; Refresh(); }, 44);
+				ticked ? Look.MossLight : Look.Moss, Look.Paper, () => { ticked = !ticked; Refresh(); }, 44);
 			agree.Margin = new Thickness(0, 16, 0, 0);
 			page.Children.Add(agree);
 			// This button is always drawn but does nothing until the box is ticked.
@@ -1060,8 +1060,8 @@ namespace SirenDesktop
 			// Save is drawn in muted moss while the template connects itself, keys are not being
 			// typed by hand, and nothing is connected yet; the connect button then carries the
 			// main action.
-			bool greenSave = template?.Connect != null && !manualKeys && (service.Id == 0 || service.Secrets.Count == 0);
-			Button save = Look.Pill(Say.Text("save"), greenSave ? Look.Moss : Look.Amber, greenSave ? Look.Mist : Look.Ink, Save, 36);
+			bool mutedSave = template?.Connect != null && !manualKeys && (service.Id == 0 || service.Secrets.Count == 0);
+			Button save = Look.Pill(Say.Text("save"), mutedSave ? Look.Moss : Look.Amber, mutedSave ? Look.Mist : Look.Ink, Save, 36);
 			Grid.SetColumn(save, 2);
 			top.Children.Add(save);
 			page.Children.Add(top);
@@ -1209,7 +1209,7 @@ namespace SirenDesktop
 				page.Children.Add(Heading(Say.Text("sending")));
 				StackPanel send = new StackPanel();
 				send.Children.Add(Copyable(Say.Text("send_address"), config.Url.TrimEnd('/') + "/v1/events"));
-				send.Children.Add(new Border { Height = 1, Background = Look.Moss2, Margin = new Thickness(0, 8, 0, 8) });
+				send.Children.Add(new Border { Height = 1, Background = Look.MossLight, Margin = new Thickness(0, 8, 0, 8) });
 				send.Children.Add(Copyable(Say.Text("send_key"), service.Key));
 				page.Children.Add(Group(send));
 			}
@@ -1239,7 +1239,7 @@ namespace SirenDesktop
 			WrapPanel row = new WrapPanel();
 			void action(string text, Action act)
 			{
-				Button b = Look.Pill(Say.Text(text), Look.Moss2, Look.Paper, act, 32);
+				Button b = Look.Pill(Say.Text(text), Look.MossLight, Look.Paper, act, 32);
 				b.Margin = new Thickness(0, 0, 6, 0);
 				row.Children.Add(b);
 			}
@@ -1436,20 +1436,20 @@ namespace SirenDesktop
 					Child = new TextBlock { Text = Say.Digits((i + 1).ToString(CultureInfo.InvariantCulture)), FontFamily = Look.Body, FontWeight = FontWeights.Bold, FontSize = 12, Foreground = Look.Ink, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center },
 				};
 				row.Children.Add(dot);
-				StackPanel words2 = new StackPanel { Margin = new Thickness(10, 2, 0, 0) };
+				StackPanel column = new StackPanel { Margin = new Thickness(10, 2, 0, 0) };
 				TextBlock line = Start(Say.Pick(words), 13, Look.Paper);
 				line.TextWrapping = TextWrapping.Wrap;
-				words2.Children.Add(line);
+				column.Children.Add(line);
 				if (address != null)
 				{
 					// An address gets a copyable well of its own, without a caption, which
 					// Copyable wraps in a fixed-width face.
 					UIElement bit = Copyable("", address);
 					Border well = new Border { Background = Look.Spruce, CornerRadius = new CornerRadius(10), Padding = new Thickness(10, 6, 6, 6), Margin = new Thickness(0, 6, 0, 0), Child = bit };
-					words2.Children.Add(well);
+					column.Children.Add(well);
 				}
-				Grid.SetColumn(words2, 1);
-				row.Children.Add(words2);
+				Grid.SetColumn(column, 1);
+				row.Children.Add(column);
 				list.Children.Add(row);
 			}
 			box.Children.Add(Group(list));
@@ -1481,7 +1481,7 @@ namespace SirenDesktop
 				// stops there.
 				if (i == shown)
 				{
-					list.Children.Add(new Border { Height = 1, Background = Look.Moss2, Margin = new Thickness(34, 0, 0, 0) });
+					list.Children.Add(new Border { Height = 1, Background = Look.MossLight, Margin = new Thickness(34, 0, 0, 0) });
 					Button toggle = Look.Pill(Say.Text(showAll ? "sounds_fewer" : "sounds_more") + (showAll ? "  ▴" : "  ▾"), Brushes.Transparent, Look.Amber,
 						() => { moreSounds = !showAll; Refresh(); }, 40);
 					list.Children.Add(toggle);
@@ -1492,7 +1492,7 @@ namespace SirenDesktop
 				}
 				else if (i > 0)
 				{
-					list.Children.Add(new Border { Height = 1, Background = Look.Moss2, Margin = new Thickness(34, 0, 0, 0) });
+					list.Children.Add(new Border { Height = 1, Background = Look.MossLight, Margin = new Thickness(34, 0, 0, 0) });
 				}
 				// Each row keeps its own sound, so play and pick use that row's file.
 				Action play = () => Sounds.Once(Sounds.File(sound));
@@ -1556,15 +1556,15 @@ namespace SirenDesktop
 			ControlTemplate template = new ControlTemplate(typeof(Button));
 			FrameworkElementFactory frame = new FrameworkElementFactory(typeof(Border), "face");
 			frame.SetValue(Border.CornerRadiusProperty, new CornerRadius(size / 2));
-			frame.SetValue(Border.BackgroundProperty, Look.Moss2);
+			frame.SetValue(Border.BackgroundProperty, Look.MossLight);
 			FrameworkElementFactory presented = new FrameworkElementFactory(typeof(ContentPresenter));
 			presented.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
 			presented.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
 			frame.AppendChild(presented);
 			template.VisualTree = frame;
-			Trigger press = new Trigger { Property = IsMouseOverProperty, Value = true };
-			press.Setters.Add(new Setter(OpacityProperty, 0.8, "face"));
-			template.Triggers.Add(press);
+			Trigger hover = new Trigger { Property = IsMouseOverProperty, Value = true };
+			hover.Setters.Add(new Setter(OpacityProperty, 0.8, "face"));
+			template.Triggers.Add(hover);
 			Path glyph = new Path
 			{
 				Data = Geometry.Parse(shape), FlowDirection = FlowDirection.LeftToRight,
@@ -1575,11 +1575,11 @@ namespace SirenDesktop
 			};
 			// Left to right, so a glyph is never mirrored in right-to-left text. Not focusable,
 			// and named for screen readers through AutomationProperties.
-			Button found = new Button { Template = template, Width = size, Height = size, Cursor = Cursors.Hand, Focusable = false, Content = glyph, ToolTip = tip,
+			Button button = new Button { Template = template, Width = size, Height = size, Cursor = Cursors.Hand, Focusable = false, Content = glyph, ToolTip = tip,
 				FlowDirection = FlowDirection.LeftToRight };
-			AutomationProperties.SetName(found, tip);
-			found.Click += (_, __) => click();
-			return found;
+			AutomationProperties.SetName(button, tip);
+			button.Click += (_, __) => click();
+			return button;
 		}
 
 		/// A sound row: the radio shows the choice and a click on the row picks it. `own`
@@ -1596,7 +1596,7 @@ namespace SirenDesktop
 				Opacity = picked || marked ? 1 : 0.6,
 				Child = picked ? Start("✓", 12, Look.Ink, true) : own ? Start("♪", 11, Look.Mist) : null
 			};
-			if (radio.Child is TextBlock heard) { heard.HorizontalAlignment = HorizontalAlignment.Center; heard.VerticalAlignment = VerticalAlignment.Center; }
+			if (radio.Child is TextBlock glyph) { glyph.HorizontalAlignment = HorizontalAlignment.Center; glyph.VerticalAlignment = VerticalAlignment.Center; }
 			// The transparent background lets clicks on empty parts of the row hit the grid; with
 			// a null background, WPF hit testing would pass them through.
 			Grid grid = new Grid { Background = Brushes.Transparent, Cursor = Cursors.Hand, MinHeight = 48 };
@@ -1729,7 +1729,7 @@ namespace SirenDesktop
 			// Declared first so the click handler can reach its own button. The cast requires
 			// Look.Pill's content to be a TextBlock.
 			Button copy = null;
-			copy = Look.Pill(Say.Text("copy"), Look.Moss2, Look.Paper, () =>
+			copy = Look.Pill(Say.Text("copy"), Look.MossLight, Look.Paper, () =>
 			{
 				// If the clipboard is busy, the ExternalException returns early, so the label
 				// keeps saying "copy".
@@ -1788,13 +1788,13 @@ namespace SirenDesktop
 							else config.Own.Remove(Sounds.OwnKey(saved.Id, family));
 						}
 						save(config);
-						bool was_new = service.Id == 0;
+						bool wasNew = service.Id == 0;
 						// Open takes the hub's copy and resets the editor state, including notice,
 						// so notice is set after it.
 						Open(saved);
 						// "saved_connect" is shown for a new service with setup steps, unless it
 						// is an API service that already holds keys.
-						notice = was_new && saved.Setup.Count > 0 && !(saved.Kind == "api" && saved.Secrets.Count > 0) ? Say.Text("saved_connect") : Say.Text("saved");
+						notice = wasNew && saved.Setup.Count > 0 && !(saved.Kind == "api" && saved.Secrets.Count > 0) ? Say.Text("saved_connect") : Say.Text("saved");
 						// SaveAndConnect passes a follow-up here. It gets the fresh copy, so
 						// ConnectShop's own check against editing holds.
 						if (then != null)
@@ -1886,7 +1886,7 @@ namespace SirenDesktop
 				Alert alert = recent[i];
 				// Separators start at 56 units, past the 36-unit face, so they line up under the
 				// text.
-				if (i > 0) rows.Children.Add(new Border { Height = 1, Background = Look.Moss2, Margin = new Thickness(56, 0, 4, 0) });
+				if (i > 0) rows.Children.Add(new Border { Height = 1, Background = Look.MossLight, Margin = new Thickness(56, 0, 4, 0) });
 				TextBlock time = alert.Created.HasValue ? Look.Label(Say.Clock(alert.Created.Value), 12, Look.Mist, false, false) : null;
 				if (time != null) time.VerticalAlignment = VerticalAlignment.Center;
 				UIElement end = time;
@@ -1894,7 +1894,7 @@ namespace SirenDesktop
 				if (alert.CanDeliver)
 				{
 					Alert shown = alert;
-					Button send = Look.Pill(Say.Text("deliver"), Look.Moss2, Look.Amber, () => Deliver(shown), 30);
+					Button send = Look.Pill(Say.Text("deliver"), Look.MossLight, Look.Amber, () => Deliver(shown), 30);
 					send.VerticalAlignment = VerticalAlignment.Center;
 					end = send;
 				}
@@ -1955,7 +1955,7 @@ namespace SirenDesktop
 			stack.Children.Add(actions);
 			return new Border
 			{
-				Background = ringing ? Look.Moss2 : Look.Moss, CornerRadius = new CornerRadius(14),
+				Background = ringing ? Look.MossLight : Look.Moss, CornerRadius = new CornerRadius(14),
 				Padding = new Thickness(16), Margin = new Thickness(0, 0, 0, 8), Child = stack
 			};
 		}
@@ -1970,15 +1970,15 @@ namespace SirenDesktop
 			{
 				if (pairInstead)
 				{
-					Button withEmail = Look.Pill(Say.Text("sign_in"), Look.Spruce, Look.Amber, () => { pairInstead = false; problem = null; Refresh(); }, 32);
-					withEmail.Margin = new Thickness(0, 0, 0, 6);
-					page.Children.Add(withEmail);
-					TextBox code2 = Field(page, Say.Text("pair_code"), new TextBox { FlowDirection = FlowDirection.LeftToRight, MaxLength = 6, FontSize = 24, TextAlignment = TextAlignment.Center });
-					code2.Height = 52;
-					TextBlock hint2 = Look.Label(problem ?? Say.Text("pair_hint"), 12, problem != null ? Look.Coral : Look.Mist, false, false);
-					hint2.Margin = new Thickness(0, 8, 0, 0);
-					page.Children.Add(hint2);
-					Button join = Look.Pill(Say.Text("join"), Look.Amber, Look.Ink, () => Join(code2.Text), 46);
+					Button backToSignIn = Look.Pill(Say.Text("sign_in"), Look.Spruce, Look.Amber, () => { pairInstead = false; problem = null; Refresh(); }, 32);
+					backToSignIn.Margin = new Thickness(0, 0, 0, 6);
+					page.Children.Add(backToSignIn);
+					TextBox code = Field(page, Say.Text("pair_code"), new TextBox { FlowDirection = FlowDirection.LeftToRight, MaxLength = 6, FontSize = 24, TextAlignment = TextAlignment.Center });
+					code.Height = 52;
+					TextBlock hint = Look.Label(problem ?? Say.Text("pair_hint"), 12, problem != null ? Look.Coral : Look.Mist, false, false);
+					hint.Margin = new Thickness(0, 8, 0, 0);
+					page.Children.Add(hint);
+					Button join = Look.Pill(Say.Text("join"), Look.Amber, Look.Ink, () => Join(code.Text), 46);
 					join.Margin = new Thickness(0, 12, 0, 8);
 					page.Children.Add(join);
 				}
@@ -1995,7 +1995,7 @@ namespace SirenDesktop
 			{
 				if (pairCode == null)
 				{
-					Button pair = Look.Pill(Say.Text("add_device"), Look.Moss2, Look.Paper, StartPair, 42);
+					Button pair = Look.Pill(Say.Text("add_device"), Look.MossLight, Look.Paper, StartPair, 42);
 					pair.Margin = new Thickness(0, 4, 0, 8);
 					page.Children.Add(pair);
 					if (problem != null) page.Children.Add(Look.Label(problem, 12, Look.Coral, false, false));
@@ -2022,7 +2022,7 @@ namespace SirenDesktop
 			{
 				TextBox url = Field(page, Say.Text("server_url"), new TextBox { Text = config.Url, FlowDirection = FlowDirection.LeftToRight });
 				PasswordBox key = Field(page, Say.Text("server_key"), new PasswordBox { Password = config.Token, FlowDirection = FlowDirection.LeftToRight });
-				Button connect = Look.Pill(Say.Text("connect"), Look.Moss2, Look.Paper, () =>
+				Button connect = Look.Pill(Say.Text("connect"), Look.MossLight, Look.Paper, () =>
 				{
 					config.Url = url.Text.Trim().TrimEnd('/');
 					config.Token = key.Password.Trim();
@@ -2074,7 +2074,7 @@ namespace SirenDesktop
 			{
 				grid.ColumnDefinitions.Add(new ColumnDefinition());
 				// A null service tests the style with no service settings.
-				Button tested = Look.Pill(Say.Text("mode_" + style), Look.Moss2, Look.Paper, () => test(style, null), 38);
+				Button tested = Look.Pill(Say.Text("mode_" + style), Look.MossLight, Look.Paper, () => test(style, null), 38);
 				tested.Margin = new Thickness(column == 0 ? 0 : 8, 0, 0, 0);
 				Grid.SetColumn(tested, column);
 				grid.Children.Add(tested);
@@ -2118,7 +2118,7 @@ namespace SirenDesktop
 			foreach ((string code, string label, int column) in languages)
 			{
 				bool on = config.Language == code;
-				Button pick = Look.Pill(label, on ? Look.Amber : Look.Moss2, on ? Look.Ink : Look.Paper, () =>
+				Button pick = Look.Pill(label, on ? Look.Amber : Look.MossLight, on ? Look.Ink : Look.Paper, () =>
 				{
 					// Both the config and Say are switched. The redraw then also sets
 					// FlowDirection again from Say.Rtl.
@@ -2146,7 +2146,7 @@ namespace SirenDesktop
 
 			// The bird's mood doubles as an on/off hint: Worried when the widget is on, Awake when it
 			// is off.
-			Creature bird = new Creature(on ? Mood.Worried : Mood.Awake, Look.Moss2) { Width = 64, Height = 56, VerticalAlignment = VerticalAlignment.Center };
+			Creature bird = new Creature(on ? Mood.Worried : Mood.Awake, Look.MossLight) { Width = 64, Height = 56, VerticalAlignment = VerticalAlignment.Center };
 			grid.Children.Add(bird);
 
 			StackPanel text = new StackPanel { VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(12, 0, 8, 0) };
@@ -2159,7 +2159,7 @@ namespace SirenDesktop
 			Grid.SetColumn(text, 1);
 			grid.Children.Add(text);
 
-			Button switchIt = Look.Pill(Say.Text(on ? "widget_off" : "widget_on"), on ? Look.Moss2 : Look.Amber, on ? Look.Paper : Look.Ink,
+			Button switchIt = Look.Pill(Say.Text(on ? "widget_off" : "widget_on"), on ? Look.MossLight : Look.Amber, on ? Look.Paper : Look.Ink,
 				() =>
 				{
 					// Flipped, saved and redrawn at once; the switch's own wording comes from the
@@ -2192,7 +2192,7 @@ namespace SirenDesktop
 			picture.Children.Add(new Border
 			{
 				CornerRadius = new CornerRadius(6), Background = Look.Ink,
-				BorderBrush = Look.Moss2, BorderThickness = new Thickness(1.5),
+				BorderBrush = Look.MossLight, BorderThickness = new Thickness(1.5),
 			});
 			Brush bit = on ? Look.Amber : Look.Mist;
 			// Each look marks where the alert appears: the corner at the bottom right, the island
@@ -2245,7 +2245,7 @@ namespace SirenDesktop
 			text.Children.Add(note);
 
 			// Shows the look without choosing it.
-			Button look = Look.Pill(Say.Text("look_preview"), Look.Moss2, Look.Paper, () => preview(shape), 32);
+			Button look = Look.Pill(Say.Text("look_preview"), Look.MossLight, Look.Paper, () => preview(shape), 32);
 			look.MinWidth = 78;
 			look.VerticalAlignment = VerticalAlignment.Center;
 
@@ -2341,9 +2341,9 @@ namespace SirenDesktop
 			TextBlock or = Look.Label(Say.Text("or"), 12, Look.Mist, false, false);
 			or.Margin = new Thickness(0, 6, 0, 6);
 			stack.Children.Add(or);
-			Button pairCode = Look.Pill(Say.Text("have_pair_code"), Look.Moss2, Look.Paper, () => { pairInstead = true; problem = null; Refresh(); }, 42);
-			pairCode.Margin = new Thickness(0, 0, 0, 8);
-			stack.Children.Add(pairCode);
+			Button pairButton = Look.Pill(Say.Text("have_pair_code"), Look.MossLight, Look.Paper, () => { pairInstead = true; problem = null; Refresh(); }, 42);
+			pairButton.Margin = new Thickness(0, 0, 0, 8);
+			stack.Children.Add(pairButton);
 		}
 
 		private static TextBlock Problem(string text)
@@ -2450,7 +2450,7 @@ namespace SirenDesktop
 					bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(filled, GridUnitType.Star) });
 					bar.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1 - filled, GridUnitType.Star) });
 					Border on = new Border { Background = filled >= 1 ? Look.Coral : Look.Amber, CornerRadius = new CornerRadius(3) };
-					Border off = new Border { Background = Look.Moss2, CornerRadius = new CornerRadius(3) };
+					Border off = new Border { Background = Look.MossLight, CornerRadius = new CornerRadius(3) };
 					Grid.SetColumn(off, 1);
 					bar.Children.Add(off);
 					// The filled part is added last, so it draws over the empty track.
@@ -2589,7 +2589,7 @@ namespace SirenDesktop
 			box.Padding = new Thickness(8, 6, 8, 6);
 			box.Background = Look.Moss;
 			box.Foreground = Look.Paper;
-			box.BorderBrush = Look.Moss2;
+			box.BorderBrush = Look.MossLight;
 			box.FontFamily = Look.Body;
 			stack.Children.Add(box);
 			return box;

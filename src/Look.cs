@@ -27,7 +27,7 @@ namespace SirenDesktop
         public static readonly Brush Spruce = Solid(0x12, 0x13, 0x18);
         public static readonly Brush Deep = Solid(0x0B, 0x0C, 0x11);
         public static readonly Brush Moss = Solid(0x1D, 0x1E, 0x23);
-        public static readonly Brush Moss2 = Solid(0x2A, 0x2B, 0x31);
+        public static readonly Brush MossLight = Solid(0x2A, 0x2B, 0x31);
         public static readonly Brush Paper = Solid(0xF5, 0xF5, 0xF7);
         public static readonly Brush Mist = Solid(0x8E, 0x8E, 0x96);
         public static readonly Brush Coral = Solid(0xED, 0x5A, 0x5C);
@@ -86,7 +86,7 @@ namespace SirenDesktop
             // This template replaces the default chrome, so hover is the only state it styles;
             // there is no pressed or disabled look.
             var hover = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
-            hover.Setters.Add(new Setter(Border.BackgroundProperty, Moss2, "face"));
+            hover.Setters.Add(new Setter(Border.BackgroundProperty, MossLight, "face"));
             template.Triggers.Add(hover);
 
             var button = new Button

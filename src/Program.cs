@@ -29,12 +29,12 @@ public static void Main(string[] args)
     // The OR adds TLS 1.2 while keeping whatever protocols are already enabled.
     ServicePointManager.SecurityProtocol|=SecurityProtocolType.Tls12;
     if(args.Contains("--uninstall")){Installer.Uninstall();return;}
-    int gate=Array.IndexOf(args,"--verify-manifest");
-    if(gate>=0&&gate+1<args.Length)
+    int verify=Array.IndexOf(args,"--verify-manifest");
+    if(verify>=0&&verify+1<args.Length)
     {
         // A null release means the manifest was refused, with the reason in why; the exit code is
         // 1 then and 0 otherwise.
-        var release=Updater.Read(File.ReadAllText(args[gate+1]),
+        var release=Updater.Read(File.ReadAllText(args[verify+1]),
             new Uri("https://update.check/download/desktop.json"),out var why);
         Console.WriteLine(release!=null?"ok "+release.Version:"refused: "+why);
         Environment.ExitCode=release==null?1:0;

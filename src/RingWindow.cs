@@ -160,7 +160,7 @@ namespace SirenDesktop
             // An alarm shows the clock as its left figure and stores it in the clock field, which
             // Refresh fills each second. Other styles show a creature instead.
             FrameworkElement who = alarm ? (FrameworkElement)(clock = Look.Label("", 28, Look.Paper, false, true)) :
-                new Creature(notify ? Mood.Worried : Mood.Awake, Look.Moss2) { Width = 56, Height = 56 };
+                new Creature(notify ? Mood.Worried : Mood.Awake, Look.MossLight) { Width = 56, Height = 56 };
             who.VerticalAlignment = VerticalAlignment.Center;
             who.Margin = new Thickness(0, 0, 14, 0);
             col.Children.Add(who);
@@ -183,7 +183,7 @@ namespace SirenDesktop
             { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
             if (alert.Site != null)
                 buttons.Children.Add(Small(alert.Opens, Look.Spruce, Look.Amber, () => Open(alert, answer)));
-            if (alarm) buttons.Children.Add(Small(Say.Text("snooze_short"), Look.Moss2, Look.Paper,
+            if (alarm) buttons.Children.Add(Small(Say.Text("snooze_short"), Look.MossLight, Look.Paper,
                 () => answer(Alert, "snooze", alert.SnoozeMinutes > 0 ? alert.SnoozeMinutes : 5)));
             buttons.Children.Add(Small(alert.Done, Look.Leaf, Look.Ink, () => answer(Alert, "done", null)));
             Grid.SetColumn(buttons, 2);
@@ -527,7 +527,7 @@ namespace SirenDesktop
             // Here Done comes first, unlike the island and banner, which put the site button first
             // and Done last.
             buttons.Children.Add(Small(alert.Done, Look.Leaf, Look.Ink, () => answer(Alert, "done", null)));
-            if (alarm) buttons.Children.Add(Small(Say.Text("snooze_short"), Look.Moss2, Look.Paper,
+            if (alarm) buttons.Children.Add(Small(Say.Text("snooze_short"), Look.MossLight, Look.Paper,
                 () => answer(Alert, "snooze", alert.SnoozeMinutes > 0 ? alert.SnoozeMinutes : 5)));
             if (alert.Site != null) buttons.Children.Add(Small(alert.Opens, Look.Spruce, Look.Amber, () => Open(alert, answer)));
             // Replaces the (6,0,0,0) margin that Small gives each button with a right-hand gap,
@@ -581,7 +581,7 @@ namespace SirenDesktop
         /// Each Add appends a star column and puts the child in the next free column, so all
         /// columns are equal. Every child after the first gets an 8 px left gap.
         /// </summary>
-        private sealed class UniformGrid2 // equal columns, one per child
+        private sealed class EqualColumns // equal columns, one per child
         {
             public readonly Grid Grid = new Grid();
             public void Add(UIElement child)
@@ -596,7 +596,7 @@ namespace SirenDesktop
         /// <summary>
         /// Width of the card shape ("corner"). The constructor uses it as the window width.
         /// </summary>
-        private const int Width_ = 400;  // the card's width; the window around it matches
+        private const int CardWidth = 400;  // the card's width; the window around it matches
         private TextBlock countdown;
         private TextBlock clock;
         private TextBlock note;
@@ -612,7 +612,7 @@ namespace SirenDesktop
             Shape = shape == "top" || shape == "mini" || shape == "corner" || shape == "bubble" ? shape : "island";
             Title = "Siren";
             // Island 760, bubble 360, top 640, mini 380, card 400.
-            Width = Shape == "island" ? IslandRoom : Shape == "bubble" ? 360 : Shape == "top" ? 640 : Shape == "mini" ? 380 : Width_;
+            Width = Shape == "island" ? IslandRoom : Shape == "bubble" ? 360 : Shape == "top" ? 640 : Shape == "mini" ? 380 : CardWidth;
             // The island keeps a fixed height so its animation never resizes the window. The other
             // shapes take the height of their content.
             if (Shape == "island") Height = IslandRoomHeight; else SizeToContent = SizeToContent.Height;
@@ -678,7 +678,7 @@ namespace SirenDesktop
             }
             // A call gets the ringing creature; notices and alarms do not.
             if (!notify && !alarm)
-                body.Children.Add(new Creature(Mood.Ringing, Look.Moss2) { Height = 130, Margin = new Thickness(0, 6, 0, 8) });
+                body.Children.Add(new Creature(Mood.Ringing, Look.MossLight) { Height = 130, Margin = new Thickness(0, 6, 0, 8) });
             // Notices use a smaller heading, and the last two flags are swapped between notices
             // and the other styles.
             body.Children.Add(Look.Label(alert.Heading, notify ? 17 : 21, ink, notify, !notify));
@@ -721,15 +721,15 @@ namespace SirenDesktop
                 // Only the digits and the words around them are localised.
                 void ShowMinutes() => ((TextBlock)snooze.Content).Text =
                     Say.Format("snooze_for_minutes", Say.Digits(minutes.ToString(CultureInfo.InvariantCulture)));
-                var shorter = Look.Pill("−", Look.Moss2, ink, () =>
+                var shorter = Look.Pill("−", Look.MossLight, ink, () =>
                 {
                     // Steps of 5, never under 5. From 5 it stays at 5.
                     minutes = Math.Max(5, minutes - 5); ShowMinutes();
                 }, 40);
                 shorter.Width = 40;
-                snooze = Look.Pill("", Look.Moss2, ink, () => answer(Alert, "snooze", minutes), 40);
+                snooze = Look.Pill("", Look.MossLight, ink, () => answer(Alert, "snooze", minutes), 40);
                 snooze.Margin = new Thickness(8, 0, 8, 0);
-                var longer = Look.Pill("+", Look.Moss2, ink, () =>
+                var longer = Look.Pill("+", Look.MossLight, ink, () =>
                 {
                     // Never over 60. From 60 it stays at 60.
                     minutes = Math.Min(60, minutes + 5); ShowMinutes();
@@ -779,7 +779,7 @@ namespace SirenDesktop
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); //buttons
 
             FrameworkElement who = alarm ? (FrameworkElement)(clock = Look.Label("", 24, Look.Paper, false, true)) :
-                new Creature(notify ? Mood.Worried : Mood.Awake, Look.Moss2) { Width = 52, Height = 52 };
+                new Creature(notify ? Mood.Worried : Mood.Awake, Look.MossLight) { Width = 52, Height = 52 };
             who.VerticalAlignment = VerticalAlignment.Center;
             who.Margin = new Thickness(0, 0, 14, 0);
             row.Children.Add(who);
@@ -798,7 +798,7 @@ namespace SirenDesktop
             { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(10, 0, 0, 0) };
             if (alert.Site != null)
                 buttons.Children.Add(Small(alert.Opens, Look.Spruce, Look.Amber, () => Open(alert, answer)));
-            if (alarm) buttons.Children.Add(Small(Say.Text("snooze_short"), Look.Moss2, Look.Paper,
+            if (alarm) buttons.Children.Add(Small(Say.Text("snooze_short"), Look.MossLight, Look.Paper,
                 () => answer(Alert, "snooze", alert.SnoozeMinutes > 0 ? alert.SnoozeMinutes : 5)));
             buttons.Children.Add(Small(alert.Done, Look.Leaf, Look.Ink, () => answer(Alert, "done", null)));
             Grid.SetColumn(buttons, 2);
@@ -850,7 +850,7 @@ namespace SirenDesktop
             { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(8, 0, 0, 0) };
             // Glyph buttons at a fixed 36 width, so Small clears their text margin to keep the
             // glyph centred.
-            if (alarm) buttons.Children.Add(Small("Zz", Look.Moss2, Look.Paper,
+            if (alarm) buttons.Children.Add(Small("Zz", Look.MossLight, Look.Paper,
                 () => answer(Alert, "snooze", alert.SnoozeMinutes > 0 ? alert.SnoozeMinutes : 5), 36));
             buttons.Children.Add(Small("✓", Look.Leaf, Look.Ink, () => answer(Alert, "done", null), 36));
             Grid.SetColumn(buttons, 2);

@@ -61,7 +61,7 @@ namespace SirenDesktop
 			foreach ((string text, Action act) in items)
 			{
 				// Each action closes the menu before it runs.
-				var item = Look.Pill(text, Look.Moss2, Look.Paper, () => { Close(); act(); }, 38);
+				var item = Look.Pill(text, Look.MossLight, Look.Paper, () => { Close(); act(); }, 38);
 				item.Margin = new Thickness(0, 0, 0, 6);
 				panel.Children.Add(item);
 			}
