@@ -250,7 +250,6 @@ static void Face(Canvas canvas,Mood mood)
 // one: one disc already answers which service it is and whether it is down.
 public sealed class ServiceFace:Viewbox
 {
-static readonly Brush Sky=Look.Sky,Violet=Look.Violet;
 public ServiceFace(string name,bool down=false,string icon=null)
 {
     FlowDirection=FlowDirection.LeftToRight;
@@ -258,7 +257,7 @@ public ServiceFace(string name,bool down=false,string icon=null)
     int hash=JavaHash(name??"");
     // A down service is always Coral; otherwise hash mod 4 picks the hue, e.g. "a" hashes to 97,
     // 97 mod 4 is 1, Amber.
-    var fill=down?Look.Coral:(new Brush[]{Sky,Look.Amber,Violet,Look.Leaf})[FloorMod(hash,4)];
+    var fill=down?Look.Coral:(new Brush[]{Look.Sky,Look.Amber,Look.Violet,Look.Leaf})[FloorMod(hash,4)];
     // 97 / 4 truncates to 24 and 24 mod 3 is 0, so "a" is happy; a null name hashes like "" to 0,
     // Sky and happy.
     bool happy=FloorMod(hash/4,3)==0;

@@ -1853,10 +1853,10 @@ namespace SirenDesktop
 			// for an alarm, the message square for a notification, then the style's name.
 			StackPanel stack = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(9, 0, 22, 0), VerticalAlignment = VerticalAlignment.Center };
 			string glyph = style == "call"
-				? "M20.01,15.38c-1.23,0-2.42-0.2-3.53-0.56c-0.35-0.12-0.74-0.03-1.01,0.24l-1.57,1.97c-2.83-1.35-5.48-3.9-6.89-6.83l1.95-1.66c0.27-0.28,0.35-0.67,0.24-1.02c-0.37-1.11-0.56-2.3-0.56-3.53c0-0.54-0.45-0.99-0.99-0.99H4.19C3.65,3,3,3.24,3,3.99C3,13.28,10.73,21,20.01,21c0.71,0,0.99-0.63,0.99-1.18v-3.45C21,15.83,20.55,15.38,20.01,15.38z"
+				? Icons.Call
 				: style == "alarm"
-				? "M22,5.72l-4.6-3.86l-1.29,1.53l4.6,3.86L22,5.72z M7.88,3.39L6.6,1.86L2,5.71l1.29,1.53L7.88,3.39z M12.5,8H11v6l4.75,2.85l0.75-1.23l-4-2.37V8z M12,4c-4.97,0-9,4.03-9,9s4.02,9,9,9c4.97,0,9-4.03,9-9S16.97,4,12,4z M12,20c-3.87,0-7-3.13-7-7s3.13-7,7-7s7,3.13,7,7S15.87,20,12,20z"
-				: "M20,2H4C2.9,2,2,2.9,2,4v18l4-4h14c1.1,0,2-0.9,2-2V4C22,2.9,21.1,2,20,2z M20,16H5.17L4,17.17V4h16V16z";
+				? Icons.Alarm
+				: Icons.Chat;
 			stack.Children.Add(new Path
 			{
 				Data = Geometry.Parse(glyph), Fill = brush,

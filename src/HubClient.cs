@@ -79,8 +79,7 @@ namespace SirenDesktop
                 // aborted goes true before Abort, so when GetResponse or ReadLine throws in Run,
                 // the catch already sees the switch and logs nothing.
                 aborted = true;
-                var current = stream;
-                if (current != null) current.Abort();
+                if (stream != null) stream.Abort();
             }
 
             // Wakes Run if it is parked on an unready config or in a backoff wait.

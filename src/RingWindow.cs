@@ -542,7 +542,7 @@ namespace SirenDesktop
                 Child = col, CornerRadius = new CornerRadius(OpenS), Margin = new Thickness(FoldS),
                 Background = alert.Key == "down" ? new LinearGradientBrush(Color.FromRgb(17, 18, 23), Color.FromRgb(58, 23, 26), 90) :
                     alarm ? new LinearGradientBrush(Color.FromRgb(17, 18, 23), Color.FromRgb(51, 37, 26), 90) :
-                    new SolidColorBrush(Color.FromRgb(17, 18, 23)),
+                    Look.Ink,
                 BorderBrush = new SolidColorBrush(Color.FromArgb(96, ((SolidColorBrush)tone).Color.R, ((SolidColorBrush)tone).Color.G, ((SolidColorBrush)tone).Color.B)),
                 BorderThickness = new Thickness(1.2),
                 Effect = new System.Windows.Media.Effects.DropShadowEffect

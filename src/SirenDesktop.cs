@@ -212,7 +212,7 @@ namespace SirenDesktop
             var rules = raw.TryGetValue("rules", out var r) ? r as IDictionary<string, object> : null;
             var target = raw.TryGetValue("target", out var o) ? o as IDictionary<string, object> : null;
             var health = raw.TryGetValue("health", out var h) ? h as IDictionary<string, object> : null;
-            var s = new Service
+            return new Service
             {
                 Id = Convert.ToInt64(raw["id"], System.Globalization.CultureInfo.InvariantCulture),
                 Key = Text(raw, "key"), About = Text(rules, "about"), Link = Text(rules, "link"),
@@ -242,11 +242,10 @@ namespace SirenDesktop
                 AboutDefault = raw.TryGetValue("about_default", out var defaults) ? defaults as IDictionary<string, object> : null,
                 Setup = raw.TryGetValue("setup", out var steps) && steps is IEnumerable
                     ? ((IEnumerable)steps).Cast<IDictionary<string, object>>().Select(step =>
-                        ((IDictionary<string, object>)(step["text"] as IDictionary<string, object>),
+                        (step["text"] as IDictionary<string, object>,
                          step.TryGetValue("copy", out var c) ? c as string : null)).ToList()
                     : new List<(IDictionary<string, object>, string)>(),
             };
-            return s;
         }
     }
 
@@ -306,7 +305,7 @@ namespace SirenDesktop
             IDictionary<string, object> Words(string name) { object v; return raw.TryGetValue(name, out v) ? v as IDictionary<string, object> : null; }
             var rules = raw.TryGetValue("rules", out var r) ? r as IDictionary<string, object> : null;
             var target = raw.TryGetValue("target", out var o) ? o as IDictionary<string, object> : null;
-            var t = new Template
+            return new Template
             {
                 Id = raw["id"] as string,
                 Group = raw.TryGetValue("group", out var gr) ? gr as string : "",
@@ -319,7 +318,7 @@ namespace SirenDesktop
                 WatchType = target != null && target.TryGetValue("type", out var ty) ? ty as string : null,
                 Fields = ((IEnumerable)raw["fields"]).Cast<IDictionary<string, object>>().Select(f =>
                 {
-                    FormField p = new FormField
+                    return new FormField
                     {
                         To = f["to"] as string, Hint = f.TryGetValue("hint", out var h) ? h as string ?? "" : "",
                         Type = f.TryGetValue("type", out var tv) ? tv as string : "text",
@@ -331,7 +330,6 @@ namespace SirenDesktop
                             ? ((IEnumerable)op).Cast<IDictionary<string, object>>().Select(option => (option["value"] as string, option["label"] as IDictionary<string, object>)).ToList()
                             : new List<(string, IDictionary<string, object>)>(),
                     };
-                    return p;
                 }).ToList(),
                 Categories = raw.TryGetValue("categories", out var co) && co is IEnumerable
                     ? ((IEnumerable)co).Cast<IDictionary<string, object>>().Select(c =>
@@ -340,7 +338,6 @@ namespace SirenDesktop
                          c.TryGetValue("note", out var n) ? n as IDictionary<string, object> : null)).ToList()
                     : new List<(string, bool, IDictionary<string, object>, IDictionary<string, object>)>(),
             };
-            return t;
         }
 
         // A blank service of this kind — what the form fills in.

@@ -69,7 +69,7 @@ namespace SirenDesktop
 			var bubble = new Border
 			{
 				Child = panel,
-				Background = new SolidColorBrush(Color.FromRgb(17, 18, 23)),
+				Background = Look.Ink,
 				CornerRadius = new CornerRadius(18),
 				Margin = new Thickness(10),
 				BorderBrush = new SolidColorBrush(Color.FromArgb(0x30, 0xFF, 0xFF, 0xFF)),
